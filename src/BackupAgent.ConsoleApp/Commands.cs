@@ -90,7 +90,11 @@ namespace BackupAgent.ConsoleHelper.Commands
                 {
                     byte[] data = CommunicationService.Send(HttpMethod.Get, "files/" + name, null);
                     data = key == null ? data : Decrypt(data, key);
-                    string path = Path.Combine(parameters.Folder, name);
+                    string path = Path.GetFullPath(Path.Combine(parameters.Folder, name));
+                    if (!path.StartsWith(Path.GetFullPath(parameters.Folder + "/")))
+                    {
+                        throw new IOException("Invalid file name: " + name);
+                    }
                     Directory.CreateDirectory(Path.GetDirectoryName(path));
                     File.WriteAllBytes(path, data);
                     count++;

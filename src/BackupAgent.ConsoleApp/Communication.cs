@@ -28,7 +28,7 @@ namespace BackupAgent.Service.Communication
 
         public static byte[] Send(HttpMethod method, string path, HttpContent content)
         {
-            HttpResponseMessage response = client.Send(new HttpRequestMessage(method, path) { Content = content });
+            HttpResponseMessage response = client.Send(new HttpRequestMessage(method, Uri.EscapeDataString(path).Replace("%2F", "/")) { Content = content });
             if (trackLog != null)
             {
                 File.AppendAllText(trackLog, method + " " + path + ": " + (int)response.StatusCode + Environment.NewLine);

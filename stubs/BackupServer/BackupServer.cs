@@ -1,5 +1,4 @@
 // Stand-in for the online backup service: keeps each account's files in STORAGE_FOLDER/LOGIN/.
-// Start: dotnet run --project stubs/BackupServer -- URL STORAGE_FOLDER LOGIN:PASSWORD...
 using System;
 using System.IO;
 using System.Linq;

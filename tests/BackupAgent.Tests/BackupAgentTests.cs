@@ -29,7 +29,7 @@ public class BackupAgentTests
     {
         Directory.CreateDirectory(local + "/sub");
         File.WriteAllText(local + "/a.txt", "first");
-        File.WriteAllText(local + "/sub/b.txt", "second");
+        File.WriteAllText(local + "/sub/b#.txt", "second");
         Assert.Equal("0 2 file(s) backed up.\n", Run("backup " + local + key + Ann));
         return local.Substring(1);
     }
@@ -51,14 +51,14 @@ public class BackupAgentTests
     [Fact]
     public void BackupStoresEachFileUnderItsPath()
     {
-        Assert.Equal("second", File.ReadAllText(Storage + "/ann/" + BackUpFolder("") + "/sub/b.txt"));
+        Assert.Equal("second", File.ReadAllText(Storage + "/ann/" + BackUpFolder("") + "/sub/b#.txt"));
     }
 
     [Fact]
     public void DirListsStoredNames()
     {
         string stored = BackUpFolder("");
-        Assert.Equal("0 " + stored + "/sub/b.txt\n", Run("dir " + stored + "/sub" + Ann));
+        Assert.Equal("0 " + stored + "/sub/b#.txt\n", Run("dir " + stored + "/sub" + Ann));
         Assert.Contains(stored + "/a.txt\n", Run("dir" + Ann));
     }
 
