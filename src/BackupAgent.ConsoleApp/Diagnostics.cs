@@ -24,7 +24,7 @@ namespace BackupAgent.Diagnostics.Interfaces
             return service;
         }
 
-        public void ReportDiaganostigInformation(DiagnosticLevel level, object[] args, Exception e)
+        public void ReportDiagnosticInformation(DiagnosticLevel level, object[] args, Exception e)
         {
             if (logFile != null)
             {

@@ -222,7 +222,7 @@ namespace BackupAgent.ConsoleApp
             }
             catch (Exception ex)
             {
-                DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.Critical, new object[0], ex);
+                DiagnosticsService.GetDiagnosticsService().ReportDiagnosticInformation(DiagnosticLevel.Critical, new object[0], ex);
                 result = new CommandResult(ex);
             }
             finally
