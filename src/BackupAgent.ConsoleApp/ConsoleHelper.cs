@@ -67,7 +67,7 @@ namespace BackupAgent.ConsoleHelper
             return !string.IsNullOrEmpty(value);
         }
 
-        public static string GetServiceReferense(string server)
+        public static string GetServiceReference(string server)
         {
             return new Uri(server).AbsoluteUri.TrimEnd('/') + "/";
         }

@@ -173,7 +173,7 @@ namespace BackupAgent.ConsoleApp
                 tracer.Trace("Parser initialized in: ");
                 if (parser.Task != TaskType.Help)
                 {
-                    string serviceRef = BCHelper.GetServiceReferense(parser.Server);
+                    string serviceRef = BCHelper.GetServiceReference(parser.Server);
                     CommunicationService.InitCommunicationService(parser.Login, parser.Password,
                                                                   Singleton<ServiceSettingsEngine>
                                                                       .Instance.Settings.ServiceTimeOut,
@@ -190,7 +190,7 @@ namespace BackupAgent.ConsoleApp
                     Singleton<ServiceSettingsEngine>.Instance.Settings.TempDirectoryPath =
                         Singleton<ServiceSettingsEngine>.Instance.Settings.TempDirectory;
                     Singleton<ServiceSettingsEngine>.Instance.Settings.webref =
-                        BCHelper.GetServiceReferense(parser.Server);
+                        BCHelper.GetServiceReference(parser.Server);
                     EMailService.InitService(Singleton<ServiceSettingsEngine>.Instance.Settings.Language,
                                              Singleton<ServiceSettingsEngine>.Instance.Settings.ServiceTimeOut,
                                              parser.Login, parser.Password, serviceRef);
