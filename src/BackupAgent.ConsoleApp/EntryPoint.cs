@@ -57,9 +57,9 @@ namespace BackupAgent.ConsoleApp
 
         private static string GetSettingsPathFromConfig()
         {
-            Assembly asembly = Assembly.GetExecutingAssembly();
-            string path = Path.GetDirectoryName(asembly.Location);
-            string exeConfig = asembly.Location + ".config";
+            Assembly assembly = Assembly.GetExecutingAssembly();
+            string path = Path.GetDirectoryName(assembly.Location);
+            string exeConfig = assembly.Location + ".config";
             if (!File.Exists(exeConfig))
             {
                 throw new SettingsNotFoundException();
@@ -70,9 +70,9 @@ namespace BackupAgent.ConsoleApp
 
         private static string GetSettingPath()
         {
-            Assembly asembly = Assembly.GetExecutingAssembly();
-            string path = Path.GetDirectoryName(asembly.Location);
-            string exeConfig = asembly.Location + ".config";
+            Assembly assembly = Assembly.GetExecutingAssembly();
+            string path = Path.GetDirectoryName(assembly.Location);
+            string exeConfig = assembly.Location + ".config";
             if (!File.Exists(exeConfig))
             {
                 throw new SettingsNotFoundException();
@@ -125,8 +125,8 @@ namespace BackupAgent.ConsoleApp
 
         private static string GetAppVersion()
         {
-            Assembly asembly = Assembly.GetExecutingAssembly();
-            return asembly.GetName().Version.ToString(4);
+            Assembly assembly = Assembly.GetExecutingAssembly();
+            return assembly.GetName().Version.ToString(4);
         }
 
         private static void SetupDefaults()
